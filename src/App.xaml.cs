@@ -8,7 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Interop;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using WelriLor.Helpers;
 using WelriLor.Models;
 using WelriLor.Services;
@@ -171,6 +171,7 @@ public partial class App : Application
         InitFloatingIsland();
 
         _mainWindow.SettingsTab.IslandModeChanged += OnIslandModeChanged;
+        _mainWindow.SettingsTab.CleanupModeChanged += mode => _island.SetCleanupMode(mode);
 
         // Register hotkey after window handle is created
         _mainWindow.Loaded += (_, _) => RegisterHotkey();
@@ -341,6 +342,8 @@ public partial class App : Application
             _mainWindow.Show();
             _mainWindow.Activate();
         };
+        // A TaskbarIcon made in code shows only once it is created; false: no efficiency mode.
+        _trayIcon.ForceCreate(false);
     }
 
     private void RegisterHotkey()
@@ -584,7 +587,7 @@ public partial class App : Application
             _overlay.ShowRecording();
 
         // Start chunked transcription only for cloud STT
-        if (_config.Config.SttEngine == SttEngineType.Cloud)
+        if (_config.Config.SttEngine == SttEngine.Groq)
         {
             _chunkCts = new CancellationTokenSource();
             _ = RunChunkedTranscription(_chunkCts.Token);
@@ -637,7 +640,7 @@ public partial class App : Application
             }
 
             string rawText;
-            if (_config.Config.SttEngine == SttEngineType.Cloud)
+            if (_config.Config.SttEngine == SttEngine.Groq)
             {
                 // Await all pending chunk transcriptions
                 List<Task<string>> pending;
@@ -832,7 +835,7 @@ public partial class App : Application
                 var sourceLang = _config.Config.TranslateSourceLang;
 
                 string rawText;
-                if (_config.Config.SttEngine == SttEngineType.Cloud)
+                if (_config.Config.SttEngine == SttEngine.Groq)
                 {
                     var wav = _audio.SamplesToWav(samples);
                     rawText = await _stt.TranscribeCloud(wav, sourceLang, _supabase.AccessToken);
@@ -968,7 +971,7 @@ public partial class App : Application
                 // Transcribe
                 var wav = _audio.SamplesToWav(samples);
                 string rawText;
-                if (_config.Config.SttEngine == SttEngineType.Cloud)
+                if (_config.Config.SttEngine == SttEngine.Groq)
                     rawText = await _stt.TranscribeCloud(wav, _config.Config.Language, _supabase.AccessToken);
                 else
                     rawText = await _stt.TranscribeWhisper(samples, _config.Config.WhisperModelPath, _config.Config.Language);

@@ -2,6 +2,8 @@ using System.Collections.Generic;
 
 namespace WelriLor.Helpers;
 
+public enum DiffType { Equal, Removed, Added }
+
 public record DiffSegment(string Text, DiffType Type);
 
 public static class DiffEngine

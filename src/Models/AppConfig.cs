@@ -11,7 +11,7 @@ public class AppConfig
     public SttEngine SttEngine { get; set; } = SttEngine.Groq;
     public string HotkeyModifiers { get; set; } = "Ctrl+Alt";
     public string HotkeyKey { get; set; } = "Q";
-    public CleanupMode CleanupMode { get; set; } = CleanupMode.Pure;
+    public CleanupMode CleanupMode { get; set; } = CleanupMode.Quality;
     public string GroqApiKey { get; set; } = "";
     public string DeepgramApiKey { get; set; } = "";
     public string WhisperModelPath { get; set; } = "";
@@ -31,7 +31,7 @@ public class AppConfig
     public List<StylePreset> CustomStyles { get; set; } = new();
     public bool StartOnStartup { get; set; }
     public string OutputDeviceId { get; set; } = "";
-    public IslandMode IslandMode { get; set; } = IslandMode.Pill;
+    public IslandMode IslandMode { get; set; } = IslandMode.Minimized;
     /// <summary>
     /// Diary and translate hotkeys start empty, unlike the main hotkey, so those bindings begin
     /// unset.

@@ -10,8 +10,12 @@ namespace WelriLor.Services;
 
 public class SupabaseService
 {
-    private const string ProjectUrl = "https://project.supabase.example";
-    private const string AnonKey = "YOUR_SUPABASE_ANON_KEY";
+    /// <summary>
+    /// The WELRILOR_SUPABASE_URL environment variable, when set, points the app at another server
+    /// (a local stand-in). TranscriptionService and CleanupService use the same URL and key.
+    /// </summary>
+    public static readonly string ProjectUrl = Environment.GetEnvironmentVariable("WELRILOR_SUPABASE_URL") ?? "https://project.supabase.example";
+    public const string AnonKey = "YOUR_SUPABASE_ANON_KEY";
     /// <summary>
     /// A single shared client with a 15-second timeout is used for every request. A timeout
     /// surfaces as an exception inside the callers' catch blocks.

@@ -244,7 +244,7 @@ public partial class DiaryView : UserControl
                 var wav = _audio.SamplesToWav(samples);
 
                 string transcription;
-                if (_config.Config.SttEngine == SttEngine.Cloud)
+                if (_config.Config.SttEngine == Models.SttEngine.Groq)
                     transcription = await _stt.TranscribeCloud(wav, _config.Config.Language);
                 else
                     transcription = await _stt.TranscribeWhisper(samples, _config.Config.WhisperModelPath, _config.Config.Language);

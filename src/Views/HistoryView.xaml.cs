@@ -153,8 +153,8 @@ public partial class HistoryView : UserControl
         var segments = DiffEngine.ComputeWordDiff(entry.RawText, entry.CleanedText);
 
         // Removals and additions are numbered separately, in text order. For example, the segments
-        // Unchanged, Removed, Added, Removed give removal indexes 0 and 1 and addition index 0.
-        // Unchanged runs get -1.
+        // Equal, Removed, Added, Removed give removal indexes 0 and 1 and addition index 0.
+        // Equal runs get -1.
         int rIdx = 0, aIdx = 0;
         foreach (var seg in segments)
         {
@@ -232,7 +232,7 @@ public partial class HistoryView : UserControl
             var info = _runInfos[i];
             var run = info.Run;
 
-            if (info.Type == DiffType.Unchanged)
+            if (info.Type == DiffType.Equal)
             {
                 if (info.LastState != RunState.Raw)
                 {
