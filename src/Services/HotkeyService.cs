@@ -48,8 +48,8 @@ public class HotkeyService : IDisposable
         Attach(hwnd);
         var mods = ParseModifiers(modifiers);
         var keyVk = ModifierVk(key);
-        _comboKeys = modifiers.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Select(ModifierVk).Append(keyVk ?? KeyVk(key)).Where(vk => vk != 0).Select(vk => vk!.Value).ToArray();
+        _comboKeys = [.. modifiers.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Select(m => ModifierVk(m) ?? 0), keyVk ?? KeyVk(key)];
 
         _modifierOnly = keyVk != null;
         if (_modifierOnly)

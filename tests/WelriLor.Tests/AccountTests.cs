@@ -22,11 +22,12 @@ public class AccountTests(CloudFixture cloud)
 
         Assert.Equal((true, null), await supabase.SignUp(email, "secret-pw", "Grace", "Hopper"));
         Assert.False(supabase.IsLoggedIn);
-        var (wrongOk, wrongError) = await supabase.VerifyOtp(email, "000000" == cloud.MailedCode(email) ? "111111" : "000000");
+        var code = cloud.MailedCode(email);
+        var (wrongOk, wrongError) = await supabase.VerifyOtp(email, code == "000000" ? "111111" : "000000");
         Assert.False(wrongOk);
         Assert.False(string.IsNullOrEmpty(wrongError));
 
-        Assert.Equal((true, null), await supabase.VerifyOtp(email, cloud.MailedCode(email)));
+        Assert.Equal((true, null), await supabase.VerifyOtp(email, code));
 
         Assert.True(supabase.IsLoggedIn);
         Assert.Equal(email, supabase.UserEmail);
