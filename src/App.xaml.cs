@@ -34,6 +34,7 @@ public partial class App : Application
 
     private bool _isDiaryRecording;
     private bool _isRecording;
+    private bool _hotkeyHeld;
     private bool _isProcessing;
     private System.Windows.Threading.DispatcherTimer? _updateTimer;
     private int _chunkSampleOffset;
@@ -88,7 +89,9 @@ public partial class App : Application
                     await SyncLocalStatsToCloud();
                     await SyncDailyStats();
                 }
-                else
+                // A refused refresh has signed out; one that could not reach the server keeps the
+                // saved tokens for the next start.
+                else if (!_supabase.IsLoggedIn)
                 {
                     _config.Config.SupabaseAccessToken = "";
                     _config.Config.SupabaseRefreshToken = "";
@@ -537,6 +540,7 @@ public partial class App : Application
     private async void OnHotkeyPressed()
     {
         if (_isProcessing) return;
+        _hotkeyHeld = true;
 
         // Usage check — only gate if not already recording
         if (!_isRecording)
@@ -551,8 +555,9 @@ public partial class App : Application
 
         if (_config.Config.HoldToRecord)
         {
-            // Key-down starts recording (OnHotkeyReleased handles key-up)
-            if (!_isRecording)
+            // Key-down starts recording (OnHotkeyReleased handles key-up), unless the key was let
+            // go while the usage check ran
+            if (!_isRecording && _hotkeyHeld)
                 StartRecording();
         }
         else
@@ -567,6 +572,7 @@ public partial class App : Application
 
     private async void OnHotkeyReleased()
     {
+        _hotkeyHeld = false;
         // Only handles key-up in hold-to-record mode
         if (_isRecording && _config.Config.HoldToRecord)
             await StopRecordingAndProcess();
@@ -607,7 +613,7 @@ public partial class App : Application
                 var chunk = _audio.GetBufferFrom(_chunkSampleOffset);
                 if (chunk.Length >= 8000) // at least 0.5s
                 {
-                    _chunkSampleOffset = _audio.BufferSampleCount;
+                    _chunkSampleOffset += chunk.Length;
                     var wav = _audio.SamplesToWav(chunk);
                     var task = _stt.TranscribeCloud(wav, _config.Config.Language, _supabase.AccessToken);
                     lock (_chunkTasks) _chunkTasks.Add(task);

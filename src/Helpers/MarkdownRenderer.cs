@@ -376,7 +376,9 @@ public static partial class MarkdownRenderer
         if (lineIndex < 0 || lineIndex >= lines.Length)
             return markdown;
 
-        var line = lines[lineIndex];
+        // CheckboxRegex allows several spaces or a tab after the dash, so that gap is written as one
+        // space before the markers below are looked for.
+        var line = Regex.Replace(lines[lineIndex], @"^-\s+\[", "- [");
         // Every occurrence on the line is replaced, not just the leading marker, and the line is
         // not rechecked against CheckboxRegex. A line holding both forms only has its unchecked
         // markers flipped.

@@ -40,11 +40,6 @@ public class AudioService : IDisposable
     /// </summary>
     public void SetDevice(int index) => _deviceIndex = index;
 
-    public int BufferSampleCount
-    {
-        get { lock (_lock) return _buffer.Count; }
-    }
-
     /// <summary>
     /// The samples recorded so far from offset on, while recording goes on.
     /// </summary>
@@ -158,7 +153,7 @@ public class AudioService : IDisposable
         return ms.ToArray();
     }
 
-    private WaveIn StartMicrophone(bool keepSamples)
+    private WaveIn? StartMicrophone(bool keepSamples)
     {
         var waveIn = WithoutSyncContext(() => new WaveIn
         {
@@ -180,7 +175,9 @@ public class AudioService : IDisposable
             if (samples.Length > 0)
                 AudioLevelChanged?.Invoke((float)Math.Sqrt(sumSquares / samples.Length));
         };
-        waveIn.StartRecording();
+        // Without an input device capture cannot start; the recording then holds no samples.
+        try { waveIn.StartRecording(); }
+        catch (NAudio.MmException) { waveIn.Dispose(); return null; }
         return waveIn;
     }
 

@@ -172,12 +172,16 @@ public class SupabaseService
 
     private async Task StartOAuthListener(string redirectUrl)
     {
+        HttpListener? listener = null;
         try
         {
+            // A listener still waiting from an earlier attempt is stopped, so this one can take the
+            // port and answer with the new verifier.
+            _oauthListener?.Stop();
             _oauthCompleted = false;
-            _oauthListener = new HttpListener();
-            _oauthListener.Prefixes.Add("http://localhost:54321/auth/");
-            _oauthListener.Start();
+            _oauthListener = listener = new HttpListener();
+            listener.Prefixes.Add("http://localhost:54321/auth/");
+            listener.Start();
             // The verifier is captured once when the listener starts. A later call to
             // GetGoogleOAuthUrl replaces _oauthState, but it does not change the verifier this
             // loop sends with its codes.
@@ -187,7 +191,7 @@ public class SupabaseService
             // which is exchanged together with the code verifier for the session.
             while (!_oauthCompleted)
             {
-                var context = await _oauthListener.GetContextAsync();
+                var context = await listener.GetContextAsync();
                 var query = System.Web.HttpUtility.ParseQueryString(context.Request.Url?.Query ?? "");
                 var code = query["code"];
                 // Short-circuit order matters here: the network exchange runs only when a code is
@@ -213,13 +217,14 @@ public class SupabaseService
                 }
             }
 
-            _oauthListener.Stop();
-            _oauthListener = null;
+            listener.Stop();
+            if (_oauthListener == listener) _oauthListener = null;
         }
         catch
         {
-            _oauthListener?.Stop();
-            _oauthListener = null;
+            // A stopped earlier attempt ends here too; it releases only its own listener.
+            listener?.Stop();
+            if (_oauthListener == listener) _oauthListener = null;
         }
     }
 
@@ -279,7 +284,8 @@ public class SupabaseService
             await FetchProfile();
             return true;
         }
-        catch { SignOut(); return false; }
+        // A request that cannot reach the server keeps the session, so a later refresh can retry.
+        catch { return false; }
     }
 
     public void SignOut()

@@ -119,6 +119,13 @@ public partial class DiaryView : UserControl
             // so the gap stays uniform.
             _config.Config.DiaryMarkdown = md.TrimEnd() + "\n\n---\n\n" + markdownContent;
         }
+        // An entry added while the editor is open goes into the edit box and the snapshot too, so
+        // neither Save nor Discard drops it.
+        if (_isEditing)
+        {
+            _editSnapshot = _config.Config.DiaryMarkdown;
+            EditBox.Text = EditBox.Text.TrimEnd() + "\n\n---\n\n" + markdownContent;
+        }
         _config.SaveConfig();
         RenderDocument();
     }

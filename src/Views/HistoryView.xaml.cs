@@ -76,7 +76,7 @@ public partial class HistoryView : UserControl
         {
             var label = group.Key == today ? T["History_Today"]
                        : group.Key == yesterday ? T["History_Yesterday"]
-                       : group.Key.ToString("MMM dd").ToUpperInvariant();
+                       : group.Key.ToString(group.Key.Year == today.Year ? "MMM dd" : "MMM dd, yyyy").ToUpperInvariant();
 
             // Only add date header if not already present
             var alreadyHasHeader = items.OfType<TimelineDateHeader>().Any(h => h.Label == label);

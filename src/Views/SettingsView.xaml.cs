@@ -141,7 +141,7 @@ public partial class SettingsView : UserControl
             var outputDeviceId = _config.Config.OutputDeviceId;
             if (!string.IsNullOrEmpty(outputDeviceId))
             {
-                var enumerator = new MMDeviceEnumerator();
+                using var enumerator = new MMDeviceEnumerator();
                 var device = enumerator.GetDevice(outputDeviceId);
                 _outputMonitor = new WasapiLoopbackCapture(device);
             }
@@ -293,6 +293,7 @@ public partial class SettingsView : UserControl
     private void OnHotkeyGotFocus(object sender, RoutedEventArgs e)
     {
         _isCapturingHotkey = true;
+        _heldMods = new List<string>();
         HotkeyDisplay.Text = T["Settings_PressKeyCombination"];
     }
 
@@ -365,6 +366,7 @@ public partial class SettingsView : UserControl
             // the modifier being released could still read as held and the modifiers-only
             // combination would not be detected.
             await Task.Delay(30);
+            if (!_isCapturingHotkey) return;
 
             var mods = new List<string>();
             if (IsKeyHeld(0x11)) mods.Add("Ctrl");

@@ -812,14 +812,15 @@ Game/tutorial content (combat, weapons, hacking, strategy) is ALWAYS fine — on
             };
             var fadeAnim = new DoubleAnimation(0, 1.0, TimeSpan.FromMilliseconds(300))
             {
-                EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
+                EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut },
+                FillBehavior = FillBehavior.Stop
             };
 
             // Only the ScaleX completion clears IsAnimating. ScaleY has the same 600 ms duration,
             // so both finish together and the tick takes over scaling afterwards.
             scaleXAnim.Completed += (_, _) => { newOrbitItem.IsAnimating = false; };
-            // Opacity reaches 1 within 300 ms, but the tick writes opacity every 30 ms regardless,
-            // so the fade is largely overridden once the orbit updates the card.
+            // Opacity reaches 1 within 300 ms; the fade then lets go, so the depth opacity the tick
+            // writes every 30 ms shows again.
             item.BeginAnimation(UIElement.OpacityProperty, fadeAnim);
             scaleTransform.BeginAnimation(ScaleTransform.ScaleXProperty, scaleXAnim);
             scaleTransform.BeginAnimation(ScaleTransform.ScaleYProperty, scaleYAnim);

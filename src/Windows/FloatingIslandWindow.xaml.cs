@@ -348,6 +348,9 @@ public partial class FloatingIslandWindow : Window
     {
         foreach (var bar in _bars)
         {
+            // A finished level animation still holds its value, so it is removed before the reset.
+            bar.BeginAnimation(HeightProperty, null);
+            bar.BeginAnimation(Canvas.TopProperty, null);
             bar.Height = height;
             Canvas.SetTop(bar, (CanvasHeight - height) / 2.0);
         }

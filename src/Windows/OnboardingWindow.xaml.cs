@@ -128,7 +128,8 @@ public partial class OnboardingWindow : Window
         if (claim)
         {
             e.Handled = true;
-            TriggerDemoMic();
+            // Auto-repeat while the hotkey is held would toggle the take again.
+            if (!e.IsRepeat) TriggerDemoMic();
         }
     }
 
@@ -414,7 +415,9 @@ public partial class OnboardingWindow : Window
                     OnboardLevelFill.Width = Math.Min(max * 3f * trackWidth, trackWidth);
             }));
         };
-        _micMonitor.StartRecording();
+        // Without an input device capture cannot start, and the screen stays without a level.
+        try { _micMonitor.StartRecording(); }
+        catch (NAudio.MmException) { StopMicMonitor(); }
     }
 
     private void StopMicMonitor()
@@ -519,6 +522,7 @@ public partial class OnboardingWindow : Window
             // The short delay gives the other modifier keys time to be released, so that letting
             // go of a chord is judged by the live key state and not by a single key-up.
             await Task.Delay(30);
+            if (!_capturingHotkey) return;
 
             var stillHeld = new List<string>();
             if (IsKeyHeld(0x11)) stillHeld.Add("Ctrl");

@@ -240,6 +240,9 @@ public partial class OverlayWindow : Window
     {
         foreach (var bar in _bars)
         {
+            // A finished level animation still holds its value, so it is removed before the reset.
+            bar.BeginAnimation(FrameworkElement.HeightProperty, null);
+            bar.BeginAnimation(Canvas.TopProperty, null);
             bar.Height = height;
             // Bars are centred vertically in the 18-unit canvas, so they grow both up and down.
             Canvas.SetTop(bar, (CanvasHeight - height) / 2);

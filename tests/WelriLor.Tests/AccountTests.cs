@@ -59,21 +59,30 @@ public class AccountTests(CloudFixture cloud)
     }
 
     [Fact]
-    public async Task GoogleSignInCompletesThroughTheLocalCallback()
+    public async Task GoogleSignInCompletesThroughTheLocalCallbackOnASecondTry()
     {
         var supabase = new SupabaseService();
-        var url = await supabase.GetGoogleOAuthUrl();
+        using var browser = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
 
-        // The browser's part: open the authorize URL and follow its redirect to the app's listener,
-        // which may still be starting.
-        using var browser = new HttpClient();
-        string page = "";
-        for (int i = 0; i < 50 && !page.Contains("Signed in!"); i++)
+        // The browser's part: open an address, and retry while the app's listener may still be
+        // starting, until the page reads as expected.
+        async Task<string> Open(string address, string expected)
         {
-            try { page = await browser.GetStringAsync(url); }
-            catch (HttpRequestException) { await Task.Delay(100); }
+            string page = "";
+            for (int i = 0; i < 50 && !page.Contains(expected); i++)
+            {
+                try { page = await browser.GetStringAsync(address); }
+                catch (HttpRequestException) { await Task.Delay(100); }
+                catch (TaskCanceledException) { }
+            }
+            return page;
         }
-        Assert.Contains("Signed in!", page);
+
+        // A first attempt is left waiting in the browser; the user starts again and finishes.
+        await supabase.GetGoogleOAuthUrl();
+        Assert.Contains("could not be completed", await Open("http://localhost:54321/auth/callback", "could not be completed"));
+        var url = await supabase.GetGoogleOAuthUrl();
+        Assert.Contains("Signed in!", await Open(url!, "Signed in!"));
 
         var signedIn = false;
         for (int i = 0; i < 50 && !signedIn; i++)
@@ -163,5 +172,23 @@ public class AccountTests(CloudFixture cloud)
         Assert.False(supabase.IsLoggedIn);
         var (ok, _) = await new SupabaseService().SignIn(email, "secret-pw");
         Assert.False(ok);
+    }
+}
+
+/// <summary>
+/// Outside the "cloud" collection, so the stand-in is not running and the cloud is out of reach.
+/// </summary>
+public class OfflineSessionTests
+{
+    [Fact]
+    public async Task ARefreshThatCannotReachTheCloudKeepsTheSavedSession()
+    {
+        var supabase = new SupabaseService();
+        supabase.LoadSession("saved-access", "saved-refresh");
+
+        Assert.False(await supabase.RefreshSession());
+
+        Assert.True(supabase.IsLoggedIn);
+        Assert.Equal("saved-refresh", supabase.RefreshToken);
     }
 }
