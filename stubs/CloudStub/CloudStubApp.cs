@@ -14,7 +14,6 @@ namespace CloudStub;
 
 public static class CloudStubApp
 {
-    private const int OAuthCallbackPort = 54321; // the desktop app's own listener: never bind it
     private const string DefaultUrls = "http://127.0.0.1:54320";
     private const string GoogleEmail = "google.user@example.test";
 
@@ -33,14 +32,7 @@ public static class CloudStubApp
     public static WebApplication Create(params string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
-        var urls = builder.Configuration["urls"];
-        if (string.IsNullOrWhiteSpace(urls)) builder.WebHost.UseUrls(urls = DefaultUrls);
-        foreach (var url in urls.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-        {
-            var host = url.Replace("://*", "://localhost").Replace("://+", "://localhost");
-            if (Uri.TryCreate(host, UriKind.Absolute, out var uri) && uri.Port == OAuthCallbackPort)
-                throw new InvalidOperationException($"Port {OAuthCallbackPort} belongs to the desktop app's OAuth callback listener; choose another port.");
-        }
+        if (string.IsNullOrWhiteSpace(builder.Configuration["urls"])) builder.WebHost.UseUrls(DefaultUrls);
         builder.Services.AddSingleton(sp => new CloudState(sp.GetRequiredService<ILogger<CloudState>>()));
 
         var app = builder.Build();
