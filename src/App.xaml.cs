@@ -877,9 +877,9 @@ public partial class App : Application
                 };
 
                 _cleanup.AccessToken = _supabase.AccessToken;
-                var cleanedText = await _cleanup.TranslateCloud(rawText, targetName);
+                var translatedText = await _cleanup.TranslateCloud(rawText, targetName);
 
-                if (cleanedText.Contains("[WELRILOR_DECLINED]"))
+                if (translatedText.Contains("[WELRILOR_DECLINED]"))
                 {
                     if (IsOnScreenMode) _island?.ShowIdle(); else _overlay.ShowToast(T["App_ContentDeclined"]);
                     _isProcessing = false;
@@ -894,15 +894,15 @@ public partial class App : Application
                 var pasted = false;
                 if (!isOwnWindow && !isDesktop && PasteService.HasValidTarget())
                 {
-                    pasted = await PasteService.PasteText(cleanedText);
+                    pasted = await PasteService.PasteText(translatedText);
                 }
                 if (!pasted)
-                    _overlay.ShowToast(cleanedText);
+                    _overlay.ShowToast(translatedText);
 
                 var entry = new HistoryEntry
                 {
                     RawText = rawText,
-                    CleanedText = cleanedText,
+                    CleanedText = translatedText,
                     DurationSeconds = duration,
                     SttEngine = _config.Config.SttEngine.ToString(),
                     AiModel = "WelriLor Cloud"
@@ -910,8 +910,8 @@ public partial class App : Application
                 _config.AddHistoryEntry(entry);
 
                 var wordsTranscribed = rawText.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length;
-                var charsCleaned = cleanedText.Length;
-                _config.UpdateStats(duration, wordsTranscribed, rawText, cleanedText);
+                var charsCleaned = translatedText.Length;
+                _config.UpdateStats(duration, wordsTranscribed, rawText, translatedText);
 
                 if (_supabase.IsLoggedIn)
                 {
@@ -1010,14 +1010,14 @@ public partial class App : Application
                 _config.Stats.TotalRecordingSeconds += duration;
                 _config.Stats.LastUsed = DateTime.Now;
                 var todayKey = DateTime.Today.ToString("yyyy-MM-dd");
-                if (!_config.Stats.DailyData.TryGetValue(todayKey, out var db2))
+                if (!_config.Stats.DailyData.TryGetValue(todayKey, out var day))
                 {
-                    db2 = new DailyStats();
-                    _config.Stats.DailyData[todayKey] = db2;
+                    day = new DailyStats();
+                    _config.Stats.DailyData[todayKey] = day;
                 }
-                db2.WordsTranscribed += wordsTranscribed;
-                db2.RecordingSeconds += duration;
-                db2.TranscriptionCount++;
+                day.WordsTranscribed += wordsTranscribed;
+                day.RecordingSeconds += duration;
+                day.TranscriptionCount++;
                 _config.SaveStats();
 
                 if (_supabase.IsLoggedIn)
@@ -1171,10 +1171,10 @@ Output ONLY the new markdown to append. No meta-commentary. Never output these i
             if (!string.IsNullOrWhiteSpace(existingDiary))
             {
                 // Cap at the last 2000 chars to limit prompt size
-                var display = existingDiary.Length <= 2000
+                var recentDiary = existingDiary.Length <= 2000
                     ? existingDiary
                     : existingDiary[^2000..];
-                systemPrompt += "\n\nEXISTING DIARY (do NOT repeat this content, only add new information):\n\"\"\"\n" + display + "\n\"\"\"";
+                systemPrompt += "\n\nEXISTING DIARY (do NOT repeat this content, only add new information):\n\"\"\"\n" + recentDiary + "\n\"\"\"";
             }
             var requestBody = System.Text.Json.JsonSerializer.Serialize(new
             {

@@ -47,11 +47,11 @@ public class HotkeyService : IDisposable
     {
         Attach(hwnd);
         var mods = ParseModifiers(modifiers);
-        var keyVk = ModifierVk(key);
+        var keyModifierVk = ModifierVk(key);
         _comboKeys = [.. modifiers.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Select(m => ModifierVk(m) ?? 0), keyVk ?? KeyVk(key)];
+            .Select(m => ModifierVk(m) ?? 0), keyModifierVk ?? KeyVk(key)];
 
-        _modifierOnly = keyVk != null;
+        _modifierOnly = keyModifierVk != null;
         if (_modifierOnly)
         {
             _comboDown = false;

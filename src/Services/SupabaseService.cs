@@ -149,18 +149,18 @@ public class SupabaseService
     // GOOGLE OAUTH
     // ========================================================================
 
-    private string? _oauthState;
+    private string? _codeVerifier;
     private HttpListener? _oauthListener;
     private bool _oauthCompleted;
 
     public async Task<string?> GetGoogleOAuthUrl()
     {
-        _oauthState = Base64UrlEncode(RandomNumberGenerator.GetBytes(32));
+        _codeVerifier = Base64UrlEncode(RandomNumberGenerator.GetBytes(32));
         // The PKCE code challenge is the SHA-256 of the verifier string's ASCII bytes,
         // Base64url-encoded without padding. Changing how the verifier is encoded here would make
         // the later pkce exchange fail, because the server re-hashes the verifier it receives and
         // compares the result.
-        var codeChallenge = Base64UrlEncode(SHA256.HashData(Encoding.ASCII.GetBytes(_oauthState)));
+        var codeChallenge = Base64UrlEncode(SHA256.HashData(Encoding.ASCII.GetBytes(_codeVerifier)));
         var redirectTo = "http://localhost:54321/auth/callback";
         var url = $"{ProjectUrl}/auth/v1/authorize?provider=google&redirect_to={Uri.EscapeDataString(redirectTo)}&code_challenge={codeChallenge}&code_challenge_method=s256";
 
@@ -183,9 +183,9 @@ public class SupabaseService
             listener.Prefixes.Add("http://localhost:54321/auth/");
             listener.Start();
             // The verifier is captured once when the listener starts. A later call to
-            // GetGoogleOAuthUrl replaces _oauthState, but it does not change the verifier this
+            // GetGoogleOAuthUrl replaces _codeVerifier, but it does not change the verifier this
             // loop sends with its codes.
-            var verifier = _oauthState;
+            var verifier = _codeVerifier;
 
             // Supabase redirects with a one-time code in the query string (PKCE flow),
             // which is exchanged together with the code verifier for the session.

@@ -41,7 +41,7 @@ public partial class AccountView : UserControl
         int wordLimit = _config.Config.FreeWordLimit;
         // Capped at 1.0 so the bar and percentage never pass full. For example, 2,500 of 2,000
         // words gives 1.0, shown as 100%.
-        double usagePercent = Math.Min((double)wordsUsed / wordLimit, 1.0);
+        double usageRatio = Math.Min((double)wordsUsed / wordLimit, 1.0);
 
         // Profile
         string firstName = _config.Config.UserFirstName;
@@ -60,7 +60,7 @@ public partial class AccountView : UserControl
         // Usage
         AccUsageText.Text = isPro
             ? T["Account_Unlimited"]
-            : T.Get("Account_UsageFormat", wordsUsed.ToString("N0"), wordLimit.ToString("N0"), (int)(usagePercent * 100));
+            : T.Get("Account_UsageFormat", wordsUsed.ToString("N0"), wordLimit.ToString("N0"), (int)(usageRatio * 100));
 
         // Usage fill width
         double barWidth;
@@ -72,7 +72,7 @@ public partial class AccountView : UserControl
         // A zero width leaves free users with an empty fill, while Pro users always get a fill as
         // wide as the track.
         if (barWidth > 0 && !isPro)
-            AccUsageFill.Width = usagePercent * barWidth;
+            AccUsageFill.Width = usageRatio * barWidth;
         else
             AccUsageFill.Width = isPro ? barWidth : 0;
 

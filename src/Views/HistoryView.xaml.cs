@@ -264,10 +264,10 @@ public partial class HistoryView : UserControl
                     run.Text = info.Text;
                     // Example: at p3 = 0.5, the foreground alpha is 127 and the background alpha
                     // is 50. Both reach 0 at p3 = 1.
-                    byte r = (byte)(255 * (1.0 - p3));
-                    byte b = (byte)(100 * (1.0 - p3));
-                    run.Foreground = new SolidColorBrush(Color.FromArgb(r, 220, 38, 38));
-                    run.Background = new SolidColorBrush(Color.FromArgb(b, 220, 38, 38));
+                    byte fgAlpha = (byte)(255 * (1.0 - p3));
+                    byte bgAlpha = (byte)(100 * (1.0 - p3));
+                    run.Foreground = new SolidColorBrush(Color.FromArgb(fgAlpha, 220, 38, 38));
+                    run.Background = new SolidColorBrush(Color.FromArgb(bgAlpha, 220, 38, 38));
                     run.TextDecorations = TextDecorations.Strikethrough;
                     // Fading is rewritten on every call, because the colours change with each
                     // slider value.

@@ -321,9 +321,9 @@ public partial class HomeView : UserControl
         }
 
         // Starting at 1 keeps the ratio finite when all seven days are zero.
-        int maxW = 1;
+        int maxWords = 1;
         for (int i = 0; i < 7; i++)
-            if (words[i] > maxW) maxW = words[i];
+            if (words[i] > maxWords) maxWords = words[i];
 
         for (int i = 0; i < 7; i++)
         {
@@ -332,7 +332,7 @@ public partial class HomeView : UserControl
             var monIdx = dow == 0 ? 6 : dow - 1; // 0=Mon..6=Sun
             _labels[i].Text = dayNames[monIdx];
 
-            var ratio = (double)words[i] / maxW;
+            var ratio = (double)words[i] / maxWords;
             // Any day with words gets at least MinBarHeight, and the busiest day reaches
             // MaxBarHeight. Example: 50 words against a maximum of 200 gives a 20 px bar.
             var h = words[i] > 0 ? Math.Max(ratio * MaxBarHeight, MinBarHeight) : MinBarHeight;

@@ -154,13 +154,13 @@ public partial class SettingsView : UserControl
             // The format is read once, before capture starts, and the handler reuses these values
             // for every buffer.
             bool isFloat = _outputMonitor.WaveFormat.Encoding == WaveFormatEncoding.IeeeFloat;
-            int bps = _outputMonitor.WaveFormat.BitsPerSample / 8;
-            int ch = _outputMonitor.WaveFormat.Channels;
+            int bytesPerSample = _outputMonitor.WaveFormat.BitsPerSample / 8;
+            int channels = _outputMonitor.WaveFormat.Channels;
 
             _outputMonitor.DataAvailable += (_, e) =>
             {
                 float max = 0;
-                int stride = bps * ch;
+                int stride = bytesPerSample * channels;
                 // Only the first channel of each frame is sampled, and a partial frame at the end
                 // of the buffer is skipped. Non-float data is read as 16-bit samples and scaled
                 // into the range -1..1.

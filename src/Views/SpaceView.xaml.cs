@@ -377,7 +377,7 @@ Game/tutorial content (combat, weapons, hacking, strategy) is ALWAYS fine — on
             // An alpha of 40/255 (about 16%) tints the fill, and 80/255 is used for the border.
             // The full colour is used for the title text and the glow.
             var bg = new SolidColorBrush(Color.FromArgb(40, color.R, color.G, color.B));
-            var border = new SolidColorBrush(color);
+            var titleBrush = new SolidColorBrush(color);
 
             var item = new Border
             {
@@ -409,7 +409,7 @@ Game/tutorial content (combat, weapons, hacking, strategy) is ALWAYS fine — on
                 Text = style.Name,
                 FontSize = 12,
                 FontWeight = FontWeights.SemiBold,
-                Foreground = border,
+                Foreground = titleBrush,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Center
             });
 
@@ -482,13 +482,13 @@ Game/tutorial content (combat, weapons, hacking, strategy) is ALWAYS fine — on
             var desired = oi.Element.DesiredSize;
             // Minimum sizes of 80 x 30 keep the centring stable if the card has not measured to a
             // real size yet.
-            double w2 = Math.Max(desired.Width, 80);
-            double h2 = Math.Max(desired.Height, 30);
+            double cardWidth = Math.Max(desired.Width, 80);
+            double cardHeight = Math.Max(desired.Height, 30);
 
             // Canvas positions refer to the top-left corner, so half the size is subtracted to
             // centre the card on (x, y).
-            Canvas.SetLeft(oi.Element, x - w2 / 2);
-            Canvas.SetTop(oi.Element, y - h2 / 2);
+            Canvas.SetLeft(oi.Element, x - cardWidth / 2);
+            Canvas.SetTop(oi.Element, y - cardHeight / 2);
         }
     }
 
@@ -709,7 +709,7 @@ Game/tutorial content (combat, weapons, hacking, strategy) is ALWAYS fine — on
             var random = System.Random.Shared;
             var orbitColor = (Color)ColorConverter.ConvertFromString(oldStyle.Color);
             var bg = new SolidColorBrush(Color.FromArgb(40, orbitColor.R, orbitColor.G, orbitColor.B));
-            var border = new SolidColorBrush(orbitColor);
+            var titleBrush = new SolidColorBrush(orbitColor);
 
             // Starts at 0.3 to match the From value of the scale animations, so there is no
             // visible jump on the first frame.
@@ -746,7 +746,7 @@ Game/tutorial content (combat, weapons, hacking, strategy) is ALWAYS fine — on
                 Text = oldStyle.Name,
                 FontSize = 12,
                 FontWeight = FontWeights.SemiBold,
-                Foreground = border,
+                Foreground = titleBrush,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Center
             });
 
@@ -770,13 +770,13 @@ Game/tutorial content (combat, weapons, hacking, strategy) is ALWAYS fine — on
             OrbitCanvas.Children.Add(item);
 
             // Reuse the per-index spread approach
-            var totalBeforeRemoval = _orbitItems.Count;
+            var orbitCount = _orbitItems.Count;
             // The returning card takes over the vertical layer of the card it replaces, so the
             // spread of layers stays the same. The fallback formula gives total * 0.5 * 50; for
             // example, 4 remaining cards gives 100.
             double newLayerOffset = orbitItem != null
                 ? orbitItem.LayerOffset
-                : (totalBeforeRemoval - totalBeforeRemoval / 2.0) * 50;
+                : (orbitCount - orbitCount / 2.0) * 50;
 
             // Create wrapper OrbitItem
             OrbitItem newOrbitItem = new OrbitItem

@@ -286,23 +286,23 @@ public partial class FloatingIslandWindow : Window
         CleanupModeToggled?.Invoke(_cleanupMode);
         var newIcon = _cleanupMode == CleanupMode.Fast ? FastIcon : QualityIcon;
 
-        var fadeOut = new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(100))
+        var scaleOut = new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(100))
         {
             EasingFunction = new CubicEase { EasingMode = EasingMode.EaseIn }
         };
         var opacityOut = new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(100));
 
         // The glyph is swapped only once the icon has shrunk and faded out, then it grows back in.
-        fadeOut.Completed += (_, _) =>
+        scaleOut.Completed += (_, _) =>
         {
             ModeIcon.Text = newIcon;
-            var fadeIn = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(150))
+            var scaleIn = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(150))
             {
                 EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
             };
             var opacityIn = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(150));
-            ModeIcon.RenderTransform.BeginAnimation(ScaleTransform.ScaleXProperty, fadeIn);
-            ModeIcon.RenderTransform.BeginAnimation(ScaleTransform.ScaleYProperty, fadeIn);
+            ModeIcon.RenderTransform.BeginAnimation(ScaleTransform.ScaleXProperty, scaleIn);
+            ModeIcon.RenderTransform.BeginAnimation(ScaleTransform.ScaleYProperty, scaleIn);
             ModeIcon.BeginAnimation(OpacityProperty, opacityIn);
         };
 
@@ -314,8 +314,8 @@ public partial class FloatingIslandWindow : Window
             ModeIcon.RenderTransformOrigin = new Point(0.5, 0.5);
         }
 
-        ((ScaleTransform)ModeIcon.RenderTransform).BeginAnimation(ScaleTransform.ScaleXProperty, fadeOut);
-        ((ScaleTransform)ModeIcon.RenderTransform).BeginAnimation(ScaleTransform.ScaleYProperty, fadeOut);
+        ((ScaleTransform)ModeIcon.RenderTransform).BeginAnimation(ScaleTransform.ScaleXProperty, scaleOut);
+        ((ScaleTransform)ModeIcon.RenderTransform).BeginAnimation(ScaleTransform.ScaleYProperty, scaleOut);
         ModeIcon.BeginAnimation(OpacityProperty, opacityOut);
     }
 

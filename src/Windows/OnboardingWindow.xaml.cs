@@ -334,7 +334,7 @@ public partial class OnboardingWindow : Window
             Close();
             return;
         }
-        SkipToMicSetup();
+        ShowMicSetup();
     }
 
     private async void OnGoogleSignIn(object sender, MouseButtonEventArgs e)
@@ -366,7 +366,7 @@ public partial class OnboardingWindow : Window
         AuthSubmitBtn.IsEnabled = true;
     }
 
-    private async void SkipToMicSetup()
+    private async void ShowMicSetup()
     {
         ShowScreen(3);
         StartMicMonitor();

@@ -87,9 +87,9 @@ public partial class OverlayWindow : Window
         if (w <= 0 || h <= 0) return;
 
         // Card style when height > 50 (toast) vs capsule style (e.g., 36)
-        var isMorphing = h > 50;
-        var cornerRadiusRatio = isMorphing ? 0.08 : 0.48;
-        var curviness = isMorphing ? 0.5 : 0.25;
+        var isToastCard = h > 50;
+        var cornerRadiusRatio = isToastCard ? 0.08 : 0.48;
+        var curviness = isToastCard ? 0.5 : 0.25;
 
         // Outline
         var outlineRadius = Math.Min(h * 0.5, w * cornerRadiusRatio);
