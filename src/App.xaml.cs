@@ -1243,8 +1243,7 @@ Output ONLY the new markdown to append. No meta-commentary. Never output these i
 
             var response = await _http.SendAsync(request);
             response.EnsureSuccessStatusCode();
-            var result = await response.Content.ReadAsStringAsync();
-            using var doc = System.Text.Json.JsonDocument.Parse(result);
+            using var doc = System.Text.Json.JsonDocument.Parse(await response.Content.ReadAsStringAsync());
             return doc.RootElement.GetProperty("choices")[0].GetProperty("message").GetProperty("content").GetString()?.Trim() ?? rawText;
         }
         catch

@@ -345,7 +345,7 @@ public class SupabaseService
         if (arr.GetArrayLength() == 0) return new MonthlyUsage { Month = month };
 
         var r = arr[0];
-        var usage = new MonthlyUsage
+        return new MonthlyUsage
         {
             Month = month,
             WordsTranscribed = r.GetProperty("words_transcribed").GetInt64(),
@@ -353,7 +353,6 @@ public class SupabaseService
             TranscriptionCount = r.GetProperty("transcription_count").GetInt32(),
             RecordingSeconds = r.GetProperty("recording_seconds").GetDouble()
         };
-        return usage;
     }
 
     public async Task IncrementUsage(int words, int chars, double recordingSecs)

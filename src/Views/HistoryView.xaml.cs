@@ -382,8 +382,7 @@ public partial class HistoryView : UserControl
     {
         // After Back, or for an entry with no segments, slider moves do nothing.
         if (_currentEntry == null || _runInfos.Count == 0) return;
-        var t = e.NewValue;
-        ApplyAtPosition(t);
+        ApplyAtPosition(e.NewValue);
     }
 
     // ── Back ──────────────────────────────────────────────────────────────

@@ -590,10 +590,9 @@ Game/tutorial content (combat, weapons, hacking, strategy) is ALWAYS fine — on
         Panel.SetZIndex(OrbitCanvas, 10);
         border.Opacity = 1.0;
 
-        var pos = e.GetPosition(border);
         // The grab point inside the card is kept, so the card moves with the cursor instead of
         // jumping its top-left corner to the pointer.
-        _dragOffset = pos;
+        _dragOffset = e.GetPosition(border);
 
         // Capturing on the canvas keeps MouseMove and MouseLeftButtonUp coming while the pointer
         // leaves the card or the canvas. The handlers are added for each drag and removed on
@@ -614,7 +613,6 @@ Game/tutorial content (combat, weapons, hacking, strategy) is ALWAYS fine — on
         Canvas.SetTop(_dragItem.Element, pos.Y - _dragOffset.Y);
 
         // Check if over station dock
-        var stationPos = StationDock.TranslatePoint(new System.Windows.Point(0, 0), (UIElement)StationDock.Parent);
         // The drop zone is the bottom 80 px of the canvas, not the dock's actual bounds.
         // OnDragMouseUp uses the same threshold, so the two values must change together.
         bool overStation = pos.Y > OrbitCanvas.ActualHeight - 80;
@@ -706,7 +704,6 @@ Game/tutorial content (combat, weapons, hacking, strategy) is ALWAYS fine — on
         // return to the orbit.
         if (oldStyle != null)
         {
-            var random = System.Random.Shared;
             var orbitColor = (Color)ColorConverter.ConvertFromString(oldStyle.Color);
             var bg = new SolidColorBrush(Color.FromArgb(40, orbitColor.R, orbitColor.G, orbitColor.B));
             var titleBrush = new SolidColorBrush(orbitColor);

@@ -314,8 +314,8 @@ public partial class FloatingIslandWindow : Window
             ModeIcon.RenderTransformOrigin = new Point(0.5, 0.5);
         }
 
-        ((ScaleTransform)ModeIcon.RenderTransform).BeginAnimation(ScaleTransform.ScaleXProperty, scaleOut);
-        ((ScaleTransform)ModeIcon.RenderTransform).BeginAnimation(ScaleTransform.ScaleYProperty, scaleOut);
+        ModeIcon.RenderTransform.BeginAnimation(ScaleTransform.ScaleXProperty, scaleOut);
+        ModeIcon.RenderTransform.BeginAnimation(ScaleTransform.ScaleYProperty, scaleOut);
         ModeIcon.BeginAnimation(OpacityProperty, opacityOut);
     }
 
@@ -333,15 +333,13 @@ public partial class FloatingIslandWindow : Window
 
     private void AnimateOpacity(double target)
     {
+        var anim = new DoubleAnimation
         {
-            var anim = new DoubleAnimation
-            {
-                To = target,
-                Duration = TimeSpan.FromMilliseconds(200),
-                EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
-            };
-            BeginAnimation(OpacityProperty, anim);
-        }
+            To = target,
+            Duration = TimeSpan.FromMilliseconds(200),
+            EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
+        };
+        BeginAnimation(OpacityProperty, anim);
     }
 
     private void CenterBars(double height)

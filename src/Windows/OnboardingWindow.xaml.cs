@@ -562,7 +562,7 @@ public partial class OnboardingWindow : Window
             // Recording is started by the first press and stopped and processed by the second. The
             // flag is cleared first so that a second trigger during processing starts a new take
             // instead of stopping this one again.
-            float[] samples = _audio.StopRecording().Item1;
+            float[] samples = _audio.StopRecording().samples;
             Demo1Result.Text = T["Onboard_Processing"];
             try
             {
@@ -615,7 +615,7 @@ public partial class OnboardingWindow : Window
         if (_isRecording)
         {
             _isRecording = false;
-            float[] samples = _audio.StopRecording().Item1;
+            float[] samples = _audio.StopRecording().samples;
             Demo2Result.Text = T["Onboard_Processing"];
             try
             {
@@ -662,7 +662,7 @@ public partial class OnboardingWindow : Window
         if (_isRecording)
         {
             _isRecording = false;
-            float[] samples = _audio.StopRecording().Item1;
+            float[] samples = _audio.StopRecording().samples;
             Demo3Default.Text = T["Onboard_Processing"];
             Demo3AppDev.Text = T["Onboard_Processing"];
             try
