@@ -200,7 +200,7 @@ public partial class DiaryView : UserControl
             for (int i = 0; i < _waveBars.Length; i++)
             {
                 double barH = amplified < 0.005f ? MinBarH :
-                    Math.Clamp(MinBarH + (amplified * 20.0 * (0.3 + rnd.NextDouble() * 0.7)), MinBarH, MaxBarH);
+                    Math.Clamp(MinBarH + (amplified * MaxBarH * (0.3 + rnd.NextDouble() * 0.7)), MinBarH, MaxBarH);
                 _waveBars[i].BeginAnimation(FrameworkElement.HeightProperty,
                     new DoubleAnimation { To = barH, Duration = TimeSpan.FromMilliseconds(50) });
                 _waveBars[i].BeginAnimation(Canvas.TopProperty,

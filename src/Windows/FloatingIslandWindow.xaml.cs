@@ -68,7 +68,7 @@ public partial class FloatingIslandWindow : Window
             Interval = TimeSpan.FromMilliseconds(55)
         };
         _auroraTimer.Tick += OnAuroraTick;
-        CenterBars(3);
+        CenterBars(MinBarHeight);
         Opacity = IdleOpacity;
 
         // The extended styles need a window handle, which exists only once the source is

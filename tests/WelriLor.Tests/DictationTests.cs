@@ -54,7 +54,7 @@ public class DictationTests(CloudFixture cloud)
         Assert.Equal("go forward ten meters", raw);
         Assert.Equal(raw, cleaned);
 
-        var duration = samples.Length / 16000.0;
+        var duration = samples.Length / (double)AudioService.SampleRate;
         var words = raw.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length;
         config.AddHistoryEntry(new HistoryEntry { RawText = raw, CleanedText = cleaned, DurationSeconds = duration, SttEngine = config.Config.SttEngine.ToString() });
         config.UpdateStats(duration, words, raw, cleaned);
