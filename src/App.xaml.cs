@@ -20,12 +20,12 @@ public partial class App : Application
 {
     public const string AppVersion = "1.1.7";
 
-    private System.Threading.Mutex? _mutex;
+    private Mutex? _mutex;
     private TaskbarIcon? _trayIcon;
     private ConfigService _config = null!;
     private HotkeyService _hotkey = null!;
     private AudioService _audio = null!;
-    private Services.TranscriptionService _stt = null!;
+    private TranscriptionService _stt = null!;
     private CleanupService _cleanup = null!;
     private SupabaseService _supabase = null!;
     private OverlayWindow _overlay = null!;
@@ -51,7 +51,7 @@ public partial class App : Application
 
     private void OnStartup(object sender, StartupEventArgs e)
     {
-        _mutex = new System.Threading.Mutex(true, "WelriLor_SingleInstance", out bool createdNew);
+        _mutex = new Mutex(true, "WelriLor_SingleInstance", out bool createdNew);
         if (!createdNew)
         {
             MessageBox.Show(T["App_AlreadyRunning"], "WelriLor", MessageBoxButton.OK);
@@ -68,7 +68,7 @@ public partial class App : Application
 
         _hotkey = new HotkeyService();
         _audio = new AudioService();
-        _stt = new Services.TranscriptionService();
+        _stt = new TranscriptionService();
         _cleanup = new CleanupService();
         _supabase = new SupabaseService();
 

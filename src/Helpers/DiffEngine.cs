@@ -61,8 +61,8 @@ public static class DiffEngine
     private static string[] Tokenize(string text)
     {
         // Splits on spaces only, so punctuation stays on words and "end." differs from "end".
-        if (string.IsNullOrEmpty(text)) return System.Array.Empty<string>();
-        return text.Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
+        if (string.IsNullOrEmpty(text)) return Array.Empty<string>();
+        return text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
     }
 
     private static List<string> ComputeLcs(string[] a, string[] b)
@@ -77,7 +77,7 @@ public static class DiffEngine
             {
                 dp[i, j] = a[i - 1] == b[j - 1]
                     ? dp[i - 1, j - 1] + 1
-                    : System.Math.Max(dp[i - 1, j], dp[i, j - 1]);
+                    : Math.Max(dp[i - 1, j], dp[i, j - 1]);
             }
         }
 

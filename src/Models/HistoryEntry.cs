@@ -5,11 +5,11 @@ public class HistoryEntry
     /// <summary>
     /// The first 8 hex digits of a new GUID, so the id is short but only probably unique.
     /// </summary>
-    public string Id { get; set; } = System.Guid.NewGuid().ToString("N")[..8];
+    public string Id { get; set; } = Guid.NewGuid().ToString("N")[..8];
     /// <summary>
     /// Local time, not UTC.
     /// </summary>
-    public System.DateTime Timestamp { get; set; } = System.DateTime.Now;
+    public DateTime Timestamp { get; set; } = DateTime.Now;
     public string RawText { get; set; } = "";
     public string CleanedText { get; set; } = "";
     public string SttEngine { get; set; } = "";

@@ -498,7 +498,7 @@ public class SupabaseService
         var body = JsonSerializer.Serialize(new { return_url = "https://product.example/account" });
         using var req = new HttpRequestMessage(HttpMethod.Post, $"{ProjectUrl}/functions/v1/create-portal-session");
         req.Headers.Add("apikey", AnonKey);
-        req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", AccessToken);
+        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AccessToken);
         req.Content = new StringContent(body, Encoding.UTF8, "application/json");
 
         var resp = await Http.SendAsync(req);
@@ -545,7 +545,7 @@ public class SupabaseService
     {
         using var req = new HttpRequestMessage(HttpMethod.Get, ProjectUrl + path);
         req.Headers.Add("apikey", AnonKey);
-        req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", AccessToken);
+        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AccessToken);
         var resp = await Http.SendAsync(req);
         return resp.IsSuccessStatusCode ? await resp.Content.ReadAsStringAsync() : null;
     }
@@ -558,7 +558,7 @@ public class SupabaseService
     {
         using var req = new HttpRequestMessage(HttpMethod.Post, ProjectUrl + path);
         req.Headers.Add("apikey", AnonKey);
-        req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", AccessToken);
+        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AccessToken);
         // return=minimal asks the REST endpoint not to echo back the row, because callers never
         // read the response.
         req.Headers.Add("Prefer", "return=minimal");
@@ -570,7 +570,7 @@ public class SupabaseService
     {
         using var req = new HttpRequestMessage(HttpMethod.Patch, ProjectUrl + path);
         req.Headers.Add("apikey", AnonKey);
-        req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", AccessToken);
+        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AccessToken);
         req.Headers.Add("Prefer", "return=minimal");
         req.Content = new StringContent(jsonBody, Encoding.UTF8, "application/json");
         await Http.SendAsync(req);

@@ -132,11 +132,11 @@ public partial class AccountView : UserControl
         }
     }
 
-    private async System.Threading.Tasks.Task PollForUpgrade()
+    private async Task PollForUpgrade()
     {
         for (int i = 0; i < 100; i++)
         {
-            await System.Threading.Tasks.Task.Delay(3000);
+            await Task.Delay(3000);
             await _supabase!.FetchProfile();
             if (_supabase.Plan == "pro")
             {

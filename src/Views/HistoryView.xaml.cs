@@ -238,7 +238,7 @@ public partial class HistoryView : UserControl
                 {
                     run.Text = info.Text;
                     run.Foreground = TextNormal;
-                    run.Background = System.Windows.Media.Brushes.Transparent;
+                    run.Background = Brushes.Transparent;
                     run.TextDecorations = null;
                     info.LastState = RunState.Raw;
                 }
@@ -292,7 +292,7 @@ public partial class HistoryView : UserControl
                     {
                         run.Text = info.Text;
                         run.Foreground = TextNormal;
-                        run.Background = System.Windows.Media.Brushes.Transparent;
+                        run.Background = Brushes.Transparent;
                         run.TextDecorations = null;
                         info.LastState = RunState.Raw;
                     }
@@ -306,7 +306,7 @@ public partial class HistoryView : UserControl
                     {
                         run.Text = info.Text;
                         run.Foreground = TextNormal;
-                        run.Background = System.Windows.Media.Brushes.Transparent;
+                        run.Background = Brushes.Transparent;
                         run.TextDecorations = null;
                         info.LastState = RunState.Clean;
                     }
@@ -378,7 +378,7 @@ public partial class HistoryView : UserControl
     public static readonly IMultiValueConverter SliderFillConverter = new SliderFillWidthConverter();
 
     private void OnSliderChanged(object sender,
-        System.Windows.RoutedPropertyChangedEventArgs<double> e)
+        RoutedPropertyChangedEventArgs<double> e)
     {
         // After Back, or for an entry with no segments, slider moves do nothing.
         if (_currentEntry == null || _runInfos.Count == 0) return;
@@ -420,16 +420,16 @@ internal class TimelineEntryRow
 
 internal class TimelineTemplateSelector : DataTemplateSelector
 {
-    public override System.Windows.DataTemplate? SelectTemplate(object item, DependencyObject container)
+    public override DataTemplate? SelectTemplate(object item, DependencyObject container)
     {
         // The container is cast without a check. FindResource walks up from it to reach this
         // view's resources.
         var el = (FrameworkElement)container;
         return item switch
         {
-            TimelineDateHeader _ => (System.Windows.DataTemplate)el.FindResource("DateHeaderTemplate"),
-            TimelineEntryRow   _ => (System.Windows.DataTemplate)el.FindResource("EntryRowTemplate"),
-            string s when s == "__LOAD_MORE__" => (System.Windows.DataTemplate)el.FindResource("LoadMoreTemplate"),
+            TimelineDateHeader _ => (DataTemplate)el.FindResource("DateHeaderTemplate"),
+            TimelineEntryRow   _ => (DataTemplate)el.FindResource("EntryRowTemplate"),
+            string s when s == "__LOAD_MORE__" => (DataTemplate)el.FindResource("LoadMoreTemplate"),
             _ => base.SelectTemplate(item, container)
         };
     }
@@ -449,7 +449,7 @@ internal class DiffRunInfo
 
 // ── Converters ───────────────────────────────────────────────────────────
 
-public class NotEmptyToVisibilityConverter : System.Windows.Data.IValueConverter
+public class NotEmptyToVisibilityConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter,
         System.Globalization.CultureInfo culture)
@@ -466,7 +466,7 @@ public class NotEmptyToVisibilityConverter : System.Windows.Data.IValueConverter
 /// Multi-value converter: (TotalWidth, SliderValue) → fill Width.
 /// Pixel-exact — no proportional assumptions, works for any track length.
 /// </summary>
-public class SliderFillWidthConverter : System.Windows.Data.IMultiValueConverter
+public class SliderFillWidthConverter : IMultiValueConverter
 {
     public object Convert(object[] values, Type targetType, object parameter,
         System.Globalization.CultureInfo culture)

@@ -12,8 +12,8 @@ public partial class HomeView : UserControl
     public event Action? ViewHistoryRequested;
     private const double MaxBarHeight = 80;
     private const double MinBarHeight = 3;
-    private System.Windows.Controls.Border[] _bars = null!;
-    private System.Windows.Controls.TextBlock[] _labels = null!;
+    private Border[] _bars = null!;
+    private TextBlock[] _labels = null!;
 
     public HomeView()
     {
@@ -380,11 +380,11 @@ public partial class HomeView : UserControl
         var firstDayOffset = ((int)monthDate.DayOfWeek + 6) % 7;
         for (int i = 0; i < firstDayOffset; i++)
         {
-            var empty = new System.Windows.Controls.Border
+            var empty = new Border
             {
                 Width = 14,
                 Height = 14,
-                Margin = new System.Windows.Thickness(1),
+                Margin = new Thickness(1),
                 Background = System.Windows.Media.Brushes.Transparent
             };
             ContribGrid.Children.Add(empty);
@@ -422,15 +422,15 @@ public partial class HomeView : UserControl
             // data says.
             var isFuture = date > today;
 
-            var border = new System.Windows.Controls.Border
+            var border = new Border
             {
                 Width = 14,
                 Height = 14,
-                CornerRadius = new System.Windows.CornerRadius(3),
+                CornerRadius = new CornerRadius(3),
                 Background = isFuture
                     ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0x08, 0x00, 0x00, 0x00))
                     : new System.Windows.Media.SolidColorBrush(color),
-                Margin = new System.Windows.Thickness(1),
+                Margin = new Thickness(1),
                 ToolTip = isFuture ? null :
                     $"{date.ToString("dddd, MMM d", T.CurrentCulture)}\n" +
                     T.Get("Home_WordsCount", wordsTranscribed.ToString("N0")) + "\n" +
@@ -441,7 +441,7 @@ public partial class HomeView : UserControl
             if (isToday)
             {
                 border.BorderBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0x3B, 0x82, 0xF6));
-                border.BorderThickness = new System.Windows.Thickness(1.5);
+                border.BorderThickness = new Thickness(1.5);
             }
 
             ContribGrid.Children.Add(border);

@@ -223,9 +223,9 @@ public partial class SettingsView : UserControl
         StartOnStartupToggle.IsChecked = c.StartOnStartup;
 
         // Cleanup mode
-        CleanupQuality.IsChecked = c.CleanupMode == Models.CleanupMode.Quality;
-        CleanupFast.IsChecked = c.CleanupMode == Models.CleanupMode.Fast;
-        CleanupNone.IsChecked = c.CleanupMode == Models.CleanupMode.None;
+        CleanupQuality.IsChecked = c.CleanupMode == CleanupMode.Quality;
+        CleanupFast.IsChecked = c.CleanupMode == CleanupMode.Fast;
+        CleanupNone.IsChecked = c.CleanupMode == CleanupMode.None;
 
         // Island mode
         IslandMinimized.IsChecked = c.IslandMode == IslandMode.Minimized;
@@ -593,7 +593,7 @@ public partial class SettingsView : UserControl
             if (File.Exists(modelPath))
                 File.Delete(modelPath);
 
-            await Services.TranscriptionService.DownloadWhisperModel(
+            await TranscriptionService.DownloadWhisperModel(
                 modelSize,
                 modelsDir,
                 progress => Dispatcher.Invoke(() => WhisperStatus.Text = $"Downloading: {progress:P0}"));
@@ -665,7 +665,7 @@ public partial class SettingsView : UserControl
     }
 
     public event Action? RedoOnboardingRequested;
-    private void OnRedoOnboarding(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private void OnRedoOnboarding(object sender, MouseButtonEventArgs e)
     {
         RedoOnboardingRequested?.Invoke();
     }

@@ -388,7 +388,7 @@ Game/tutorial content (combat, weapons, hacking, strategy) is ALWAYS fine — on
                 Padding = new Thickness(14, 8, 14, 8),
                 Cursor = System.Windows.Input.Cursors.Hand,
                 Tag = style,
-                RenderTransformOrigin = new System.Windows.Point(0.5, 0.5),
+                RenderTransformOrigin = new Point(0.5, 0.5),
                 RenderTransform = new ScaleTransform(1.0, 1.0),
                 Effect = new DropShadowEffect
                 {
@@ -401,24 +401,24 @@ Game/tutorial content (combat, weapons, hacking, strategy) is ALWAYS fine — on
 
             var stack = new StackPanel
             {
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center
+                HorizontalAlignment = HorizontalAlignment.Center
             };
 
-            stack.Children.Add(new System.Windows.Controls.TextBlock
+            stack.Children.Add(new TextBlock
             {
                 Text = style.Name,
                 FontSize = 12,
                 FontWeight = FontWeights.SemiBold,
                 Foreground = titleBrush,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center
+                HorizontalAlignment = HorizontalAlignment.Center
             });
 
-            stack.Children.Add(new System.Windows.Controls.TextBlock
+            stack.Children.Add(new TextBlock
             {
                 Text = style.Description,
                 FontSize = 9,
-                Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(68, 68, 68)),
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                Foreground = new SolidColorBrush(Color.FromRgb(68, 68, 68)),
+                HorizontalAlignment = HorizontalAlignment.Center,
                 TextWrapping = TextWrapping.NoWrap,
                 MaxWidth = 150,
                 TextTrimming = TextTrimming.CharacterEllipsis
@@ -431,7 +431,7 @@ Game/tutorial content (combat, weapons, hacking, strategy) is ALWAYS fine — on
 
             OrbitCanvas.Children.Add(item);
 
-            var random = System.Random.Shared;
+            var random = Random.Shared;
             // Spreads the cards vertically around the centre. With 5 cards, i = 0..4 gives offsets
             // of -125, -75, -25, 25 and 75.
             double layerOffset = (i - available.Count / 2.0) * 50;
@@ -618,8 +618,8 @@ Game/tutorial content (combat, weapons, hacking, strategy) is ALWAYS fine — on
         bool overStation = pos.Y > OrbitCanvas.ActualHeight - 80;
 
         StationBorderBrush.Color = overStation
-            ? System.Windows.Media.Color.FromRgb(59, 130, 246)
-            : System.Windows.Media.Color.FromArgb(21, 0, 0, 0);
+            ? Color.FromRgb(59, 130, 246)
+            : Color.FromArgb(21, 0, 0, 0);
     }
 
     private void OnDragMouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
@@ -642,7 +642,7 @@ Game/tutorial content (combat, weapons, hacking, strategy) is ALWAYS fine — on
         // and save.
         if (dropped && _dragItem.Style.Id != _activeStyle?.Id)
         {
-            StationBorderBrush.Color = System.Windows.Media.Color.FromArgb(21, 0, 0, 0);
+            StationBorderBrush.Color = Color.FromArgb(21, 0, 0, 0);
             AnimateSwap(_dragItem.Style);
         }
         else
@@ -659,7 +659,7 @@ Game/tutorial content (combat, weapons, hacking, strategy) is ALWAYS fine — on
             // not preserved.
             _dragItem.AngleOffset = dropAngle - _orbitAngle * _dragItem.SpeedMult;
             _dragItem.IsDragging = false;
-            StationBorderBrush.Color = System.Windows.Media.Color.FromArgb(21, 0, 0, 0);
+            StationBorderBrush.Color = Color.FromArgb(21, 0, 0, 0);
         }
 
         _dragItem = null;
@@ -669,12 +669,12 @@ Game/tutorial content (combat, weapons, hacking, strategy) is ALWAYS fine — on
     {
     }
 
-    private void OnStationDragOver(object sender, System.Windows.DragEventArgs e)
+    private void OnStationDragOver(object sender, DragEventArgs e)
     {
         e.Handled = true;
     }
 
-    private void OnStationDrop(object sender, System.Windows.DragEventArgs e)
+    private void OnStationDrop(object sender, DragEventArgs e)
     {
         e.Handled = true;
     }
@@ -721,7 +721,7 @@ Game/tutorial content (combat, weapons, hacking, strategy) is ALWAYS fine — on
                 Padding = new Thickness(14, 8, 14, 8),
                 Cursor = System.Windows.Input.Cursors.Hand,
                 Tag = oldStyle,
-                RenderTransformOrigin = new System.Windows.Point(0.5, 0.5),
+                RenderTransformOrigin = new Point(0.5, 0.5),
                 RenderTransform = scaleTransform,
                 Opacity = 0,
                 Effect = new DropShadowEffect
@@ -735,24 +735,24 @@ Game/tutorial content (combat, weapons, hacking, strategy) is ALWAYS fine — on
 
             var stack = new StackPanel
             {
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center
+                HorizontalAlignment = HorizontalAlignment.Center
             };
 
-            stack.Children.Add(new System.Windows.Controls.TextBlock
+            stack.Children.Add(new TextBlock
             {
                 Text = oldStyle.Name,
                 FontSize = 12,
                 FontWeight = FontWeights.SemiBold,
                 Foreground = titleBrush,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center
+                HorizontalAlignment = HorizontalAlignment.Center
             });
 
-            stack.Children.Add(new System.Windows.Controls.TextBlock
+            stack.Children.Add(new TextBlock
             {
                 Text = oldStyle.Description,
                 FontSize = 9,
-                Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(68, 68, 68)),
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                Foreground = new SolidColorBrush(Color.FromRgb(68, 68, 68)),
+                HorizontalAlignment = HorizontalAlignment.Center,
                 TextWrapping = TextWrapping.NoWrap,
                 MaxWidth = 150,
                 TextTrimming = TextTrimming.CharacterEllipsis
@@ -780,9 +780,9 @@ Game/tutorial content (combat, weapons, hacking, strategy) is ALWAYS fine — on
             {
                 Element = item,
                 Style = oldStyle,
-                AngleOffset = _orbitAngle + System.Random.Shared.NextDouble() * Math.PI * 2,
-                SpeedMult = 0.8 + System.Random.Shared.NextDouble() * 0.4,
-                OffsetX = (System.Random.Shared.NextDouble() - 0.5) * 15,
+                AngleOffset = _orbitAngle + Random.Shared.NextDouble() * Math.PI * 2,
+                SpeedMult = 0.8 + Random.Shared.NextDouble() * 0.4,
+                OffsetX = (Random.Shared.NextDouble() - 0.5) * 15,
                 OffsetY = 0,
                 LayerOffset = newLayerOffset,
                 IsAnimating = true

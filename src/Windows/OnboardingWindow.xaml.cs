@@ -28,7 +28,7 @@ public partial class OnboardingWindow : Window
     private bool _isRecording;
     private int _currentScreen = 1;
     private readonly Ellipse[] _dots;
-    private NAudio.Wave.WaveInEvent? _micMonitor;
+    private WaveInEvent? _micMonitor;
     private bool _capturingHotkey;
     private bool _isRegisterMode;
     private bool _authOnly;

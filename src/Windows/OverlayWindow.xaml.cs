@@ -301,10 +301,10 @@ public partial class OverlayWindow : Window
         var angle = t * 0.15;
         // Start and end points sit opposite each other on a circle around the centre, so the
         // gradient direction rotates without changing its length.
-        AuroraGradient.StartPoint = new System.Windows.Point(
+        AuroraGradient.StartPoint = new Point(
             0.5 + 0.5 * Math.Cos(angle),
             0.5 + 0.5 * Math.Sin(angle));
-        AuroraGradient.EndPoint = new System.Windows.Point(
+        AuroraGradient.EndPoint = new Point(
             0.5 - 0.5 * Math.Cos(angle),
             0.5 - 0.5 * Math.Sin(angle));
     }
@@ -367,7 +367,7 @@ public partial class OverlayWindow : Window
         // An empty transcript leaves the clipboard and the labels unchanged.
         if (!string.IsNullOrEmpty(_toastFullText))
         {
-            System.Windows.Clipboard.SetText(_toastFullText);
+            Clipboard.SetText(_toastFullText);
             CopyButtonText.Text = T["Overlay_Copied"];
             ToastTitle.Text = T["Overlay_CopiedTitle"];
         }
