@@ -34,9 +34,9 @@ public partial class SettingsView : UserControl
     public SettingsView()
     {
         InitializeComponent();
-        // Clearing the flag here means events raised while the XAML is being built still reach
-        // handlers. Those handlers would use a config that has not been set yet, so Initialize
-        // must run before the user interacts with the view.
+        // Clearing the flag here means events raised after the XAML is built reach handlers.
+        // Those handlers would use a config that has not been set yet, so Initialize must run
+        // before the user interacts with the view.
         _loading = false;
     }
 

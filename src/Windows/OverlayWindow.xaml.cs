@@ -281,7 +281,7 @@ public partial class OverlayWindow : Window
         }
     }
 
-    # region Reflecting Aurora
+    #region Reflecting Aurora
 
     private void OnAuroraTick(object? sender, EventArgs e)
     {

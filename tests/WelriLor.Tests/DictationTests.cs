@@ -31,7 +31,7 @@ public class DictationTests(CloudFixture cloud)
             .First(m => m.GetProperty("role").GetString() == role).GetProperty("content").Clone();
     }
 
-    private static string LastModel(CloudFixture cloud)
+    private string LastModel()
     {
         using var doc = JsonDocument.Parse(cloud.State.CleanupRequests[^1]);
         return doc.RootElement.GetProperty("model").GetString()!;
@@ -111,13 +111,13 @@ public class DictationTests(CloudFixture cloud)
         cleanup.SetStylePrompt("Answer like a pirate.");
         await cleanup.CleanupCloud("hello");
         Assert.StartsWith("Answer like a pirate.", LastCleanupMessage("system").GetString());
-        var qualityModel = LastModel(cloud);
+        var qualityModel = LastModel();
 
         cleanup.SetStylePrompt(null);
         await cleanup.CleanupCloudFast("hello");
         var defaultPrompt = LastCleanupMessage("system").GetString();
         Assert.DoesNotContain("pirate", defaultPrompt);
         Assert.Contains("[WELRILOR_DECLINED]", defaultPrompt);
-        Assert.NotEqual(qualityModel, LastModel(cloud));
+        Assert.NotEqual(qualityModel, LastModel());
     }
 }
